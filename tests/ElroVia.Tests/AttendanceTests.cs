@@ -16,12 +16,14 @@ namespace ElroVia.Tests
     // The SQL Server stand-in with schema.sql, on a free loopback port, and the API pointed at it.
     public class ApiFactory : WebApplicationFactory<Program>
     {
+        private readonly string _connectionString;
+
         public ApiFactory()
         {
             var port = FreePort();
             _ = SqlServer.Program.Main(["--port", port.ToString(), "schema.sql"]);
-            ConnectionString = $"Server=127.0.0.1,{port};Encrypt=False";
-            using var connection = new SqlConnection(ConnectionString);
+            _connectionString = $"Server=127.0.0.1,{port};Encrypt=False";
+            using var connection = new SqlConnection(_connectionString);
             connection.Execute("INSERT INTO tblemployee (paycode, empname, active) VALUES (@paycode, @empname, @active)",
                 Fields("001 Ann Y", "002 Bob Y", "003 Cid N", "004 Dee Y").Select(f => new { paycode = f[0], empname = f[1], active = f[2] }));
             connection.Execute("INSERT INTO tbltimeregister (paycode, dateoffice, in1, out2) VALUES (@paycode, @dateoffice, @in1, @out2)",
@@ -44,10 +46,8 @@ namespace ElroVia.Tests
             return port;
         }
 
-        public string ConnectionString { get; }
-
         protected override void ConfigureWebHost(IWebHostBuilder builder)
-            => builder.UseSetting("ConnectionStrings:SqlConnection", ConnectionString);
+            => builder.UseSetting("ConnectionStrings:SqlConnection", _connectionString);
     }
 
     public class AttendanceTests : IClassFixture<ApiFactory>
