@@ -27,7 +27,7 @@ namespace ElroVia.Tests
             connection.Execute("INSERT INTO tblemployee (paycode, empname, active) VALUES (@paycode, @empname, @active)",
                 Fields("001 Ann Y", "002 Bob Y", "003 Cid N", "004 Dee Y").Select(f => new { paycode = f[0], empname = f[1], active = f[2] }));
             connection.Execute("INSERT INTO tbltimeregister (paycode, dateoffice, in1, out2) VALUES (@paycode, @dateoffice, @in1, @out2)",
-                Fields("001 2026-12-13 08:50 17:10", "002 2026-12-01 09:00", "003 2026-12-13 08:00 16:00", "004 2026-11-20 07:30 16:15", "001 2025-12-13 08:00 12:00")
+                Fields("001 2026-12-13 08:50 17:10", "002 2026-12-01 09:00", "003 2026-12-13 08:00 16:00", "004 2026-11-20 07:10 15:50", "001 2025-12-13 08:00 12:00")
                     .Select(f => new { paycode = f[0], dateoffice = f[1], in1 = $"{f[1]} {f[2]}", out2 = f.Length > 3 ? $"{f[1]} {f[3]}" : null }));
             connection.Execute("INSERT INTO TBLAUDITTRIAL (CARDNO, OFFICEPUNCH) VALUES (@card, @punch)",
                 Fields("001 2026-12-13 08:50", "001 2026-12-13 12:00", "001 2026-12-13 17:10", "002 2026-12-01 10:00", "002 2026-12-01 19:45", "004 2026-11-20 07:00", "004 2026-11-20 15:00")
@@ -72,32 +72,32 @@ namespace ElroVia.Tests
         [Fact]
         public Task ReportCoversTheYearTheMonthOrTheDayOfActiveEmployees()
             => AssertPeriods(async (month, day) => (await _factory.CreateClient().GetFromJsonAsync<EmployeeAttendance[]>($"api/employeesattendance?year=2026&month={month}&day={day}"))!,
-                "1 001 Ann 2026-12-13 08:50 2026-12-13 17:10 8 20", "2 002 Bob 2026-12-01 09:00  0 0", "3 004 Dee 2026-11-20 07:30 2026-11-20 16:15 8 45");
+                "1 001 Ann 2026-12-13 08:50 2026-12-13 17:10 8 20", "2 002 Bob 2026-12-01 09:00  0 0", "3 004 Dee 2026-11-20 07:10 2026-11-20 15:50 8 40");
 
         [Fact]
         public Task OldReportTakesFirstAndLastPunchOfEachDay()
         {
             var repository = (EmpAttendanceRepository)_factory.Services.CreateScope().ServiceProvider.GetRequiredService<IEmpAttendanceRepository>();
             return AssertPeriods((month, day) => repository.GetEmployeeAttendanceOld("2026", month, day),
-                "1 001 Ann 2026-12-13 08:50 2026-12-13 17:10 8 20", "2 002 Bob 2026-12-01 10:00 2026-12-01 19:45 8 45", "3 004 Dee 2026-11-20 07:00 2026-11-20 15:00 7 0");
+                "1 001 Ann 2026-12-13 08:50 2026-12-13 17:10 8 20", "2 002 Bob 2026-12-01 10:00 2026-12-01 19:45 9 45", "3 004 Dee 2026-11-20 07:00 2026-11-20 15:00 8 0");
         }
 
         [Fact]
-        public async Task ReportErrorsAnswer500()
+        public async Task ReportErrorsAnswer400Or500()
         {
             var client = _factory.CreateClient();
             var closed = _factory.WithWebHostBuilder(builder => builder.UseSetting("ConnectionStrings:SqlConnection", $"Server=127.0.0.1,{ApiFactory.FreePort()};Encrypt=False;Connect Timeout=2")).CreateClient();
-            var answers = new (HttpClient Client, string Query, string Message)[]
+            var answers = new (HttpStatusCode Status, HttpClient Client, string Query, string Message)[]
             {
-                (client, "year=26&month=12&day=13", "Cannot return null from an action method"),
-                (client, "year=2026&month=x&day=0", "The input string 'x' was not in a correct format."),
-                (client, "year=2026&month=0&day=13", "CommandText property has not been initialized"),
-                (closed, "year=2026&month=12&day=13", "A network-related or instance-specific error occurred"),
+                (HttpStatusCode.BadRequest, client, "year=26&month=12&day=13", "Bad Request"),
+                (HttpStatusCode.InternalServerError, client, "year=2026&month=x&day=0", "The input string 'x' was not in a correct format."),
+                (HttpStatusCode.BadRequest, client, "year=2026&month=0&day=13", "Bad Request"),
+                (HttpStatusCode.InternalServerError, closed, "year=2026&month=12&day=13", "A network-related or instance-specific error occurred"),
             };
             foreach (var answer in answers)
             {
                 var response = await answer.Client.GetAsync($"api/employeesattendance?{answer.Query}");
-                Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+                Assert.Equal(answer.Status, response.StatusCode);
                 Assert.Contains(answer.Message, await response.Content.ReadAsStringAsync());
             }
         }

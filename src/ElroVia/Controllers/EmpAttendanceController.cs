@@ -22,12 +22,12 @@ namespace ElroVia.Controllers
             {
                 bool isYearValid = Regex.IsMatch(year, @"^\d{4}$");
 
-                if (isYearValid)
+                if (isYearValid && (Convert.ToInt32(month) != 0 || Convert.ToInt32(day) == 0))
                 {
                     var result = await _empAttendanceRepository.GetEmployeeAttendance(year, month, day);
                     return Ok(result);
                 }
-                return null!;
+                return BadRequest();
             }
             catch (Exception ex)
             {

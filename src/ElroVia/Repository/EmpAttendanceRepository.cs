@@ -20,8 +20,8 @@ namespace ElroVia.Repository
             if ((Convert.ToInt32(month) == 0) && (Convert.ToInt32(day) == 0))
             {
                 query = @"SELECT ROW_NUMBER() OVER(ORDER BY tblAttend.CARDNO ASC) AS Id, tblAttend.CARDNO as CardNo, tblEmp.empname as EmployeeName, MIN(tblAttend.OFFICEPUNCH) AS InTime, MAX(tblAttend.OFFICEPUNCH) AS OutTime,
-                  DATEDIFF(hh, MIN(tblAttend.OFFICEPUNCH),
-                  MAX(tblAttend.OFFICEPUNCH)) - 1 AS [Hours], DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
+                  DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
+                  MAX(tblAttend.OFFICEPUNCH)) / 60 AS [Hours], DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
                   MAX(tblAttend.OFFICEPUNCH)) % 60 AS [Minutes]
 FROM     dbo.TBLAUDITTRIAL AS tblAttend INNER JOIN
                   dbo.tblemployee AS tblEmp ON tblAttend.CARDNO = tblEmp.paycode
@@ -32,8 +32,8 @@ ORDER BY tblAttend.CARDNO";
             else if ((Convert.ToInt32(month) > 0) && (Convert.ToInt32(day) > 0))
             {
                 query = @"SELECT ROW_NUMBER() OVER(ORDER BY tblAttend.CARDNO ASC) AS Id, tblAttend.CARDNO as CardNo, tblEmp.empname as EmployeeName, MIN(tblAttend.OFFICEPUNCH) AS InTime, MAX(tblAttend.OFFICEPUNCH) AS OutTime,
-                  DATEDIFF(hh, MIN(tblAttend.OFFICEPUNCH),
-                  MAX(tblAttend.OFFICEPUNCH)) - 1 AS [Hours], DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
+                  DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
+                  MAX(tblAttend.OFFICEPUNCH)) / 60 AS [Hours], DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
                   MAX(tblAttend.OFFICEPUNCH)) % 60 AS [Minutes]
 FROM     dbo.TBLAUDITTRIAL AS tblAttend INNER JOIN
                   dbo.tblemployee AS tblEmp ON tblAttend.CARDNO = tblEmp.paycode
@@ -44,8 +44,8 @@ ORDER BY tblAttend.CARDNO";
             else if ((Convert.ToInt32(year) > 0) && (Convert.ToInt32(day) == 0))
             {
                 query = @"SELECT ROW_NUMBER() OVER(ORDER BY tblAttend.CARDNO ASC) AS Id, tblAttend.CARDNO as CardNo, tblEmp.empname as EmployeeName, MIN(tblAttend.OFFICEPUNCH) AS InTime, MAX(tblAttend.OFFICEPUNCH) AS OutTime,
-                  DATEDIFF(hh, MIN(tblAttend.OFFICEPUNCH),
-                  MAX(tblAttend.OFFICEPUNCH)) - 1 AS [Hours], DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
+                  DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
+                  MAX(tblAttend.OFFICEPUNCH)) / 60 AS [Hours], DATEDIFF(mi, MIN(tblAttend.OFFICEPUNCH),
                   MAX(tblAttend.OFFICEPUNCH)) % 60 AS [Minutes]
 FROM     dbo.TBLAUDITTRIAL AS tblAttend INNER JOIN
                   dbo.tblemployee AS tblEmp ON tblAttend.CARDNO = tblEmp.paycode
@@ -75,7 +75,7 @@ ORDER BY tblAttend.CARDNO";
             tr.out2 AS OutTime,
             CASE 
                 WHEN tr.out2 IS NULL THEN 0
-                ELSE DATEDIFF(HOUR, tr.in1, tr.out2) - 1
+                ELSE DATEDIFF(MINUTE, tr.in1, tr.out2) / 60
             END AS [Hours],
             CASE 
                 WHEN tr.out2 IS NULL THEN 0
@@ -100,7 +100,7 @@ ORDER BY tblAttend.CARDNO";
             tr.out2 AS OutTime,
             CASE 
                 WHEN tr.out2 IS NULL THEN 0
-                ELSE DATEDIFF(HOUR, tr.in1, tr.out2) - 1
+                ELSE DATEDIFF(MINUTE, tr.in1, tr.out2) / 60
             END AS [Hours],
             CASE 
                 WHEN tr.out2 IS NULL THEN 0
@@ -127,7 +127,7 @@ ORDER BY tblAttend.CARDNO";
             tr.out2 AS OutTime,
             CASE 
                 WHEN tr.out2 IS NULL THEN 0
-                ELSE DATEDIFF(HOUR, tr.in1, tr.out2) - 1
+                ELSE DATEDIFF(MINUTE, tr.in1, tr.out2) / 60
             END AS [Hours],
             CASE 
                 WHEN tr.out2 IS NULL THEN 0
